@@ -175,6 +175,7 @@ namespace AutoUpdate
         private async void AutoUpdate_Loaded(object sender, RoutedEventArgs e)
         {
             ApplyResponsiveScale();
+            StartGoldenTrail();
             await PlayFadeInAsync();
             await RunUpdateAsync();
             btnDangNhap.IsEnabled = updateCompleted;
