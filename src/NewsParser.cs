@@ -24,12 +24,12 @@ namespace AutoUpdate
             var pageUri = new Uri(url);
 
             var news = new List<NewsItem>();
+            var seen = new HashSet<string>(StringComparer.Ordinal);
             foreach (var selector in Selectors)
             {
                 var anchors = doc.DocumentNode.SelectNodes(selector);
                 if (anchors == null) continue;
 
-                var seen = new HashSet<string>(StringComparer.Ordinal);
                 foreach (var a in anchors)
                 {
                     var title = HtmlEntity.DeEntitize(a.InnerText).Trim();
