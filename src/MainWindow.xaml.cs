@@ -21,7 +21,7 @@ namespace AutoUpdate
 {
     public partial class MainWindow : Window
     {
-        private static string linktaiupdate = "http://launcher-host.example/update/";
+        private static string linktaiupdate = "https://launcher-host.example/update/";
         private const double LoadingMaxWidth = 445.0;
         private readonly MainViewModel vm = new MainViewModel();
         private readonly AutoConfig autoConfig;
@@ -565,6 +565,7 @@ namespace AutoUpdate
             catch (Exception ex)
             {
                 MessageBox.Show("Không thể cập nhật và khởi động lại: " + ex.Message, "Lỗi", MessageBoxButton.OK, MessageBoxImage.Error);
+                throw;
             }
         }
 
