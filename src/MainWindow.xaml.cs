@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -525,7 +524,7 @@ namespace AutoUpdate
             {
                 var pid = Process.GetCurrentProcess().Id;
                 var batPath = Path.Combine(baseDir, "update_self.bat");
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 sb.AppendLine("@echo off");
                 sb.AppendLine("setlocal");
                 sb.AppendLine($"set PID={pid}");
@@ -683,7 +682,7 @@ namespace AutoUpdate
             txtPercent.Text = $"{percent:0}%";
         }
 
-        private void TrangChuGrid_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void TrangChuGrid_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             Process.Start(new ProcessStartInfo
             {
@@ -735,7 +734,7 @@ namespace AutoUpdate
                 if (answer != MessageBoxResult.Yes)
                     return;
 
-                var dlg = new Microsoft.Win32.OpenFileDialog
+                var dlg = new OpenFileDialog
                 {
                     Title = dialogTitle,
                     Filter = "Executable (*.exe)|*.exe|All files (*.*)|*.*",
