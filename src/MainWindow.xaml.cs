@@ -161,7 +161,6 @@ namespace AutoUpdate
                 }
                 catch (Exception ex)
                 {
-                    lastError = ex;
                     var code = GetSafeErrorCode(ex);
                     throw new Exception("Lỗi tải version.xml (" + code + ")");
                 }
@@ -548,9 +547,8 @@ namespace AutoUpdate
                 sb.AppendLine("");
                 sb.AppendLine("start \"\" %APP% --focus");
                 sb.AppendLine("del \"%~f0\"");
-                var batCmd = sb.ToString();
 
-                File.WriteAllText(batPath, batCmd);
+                File.WriteAllText(batPath, sb.ToString());
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
