@@ -220,17 +220,17 @@ namespace AutoUpdate
             var perimeter = 2.0 * (w + h);
             var total = perimeter / 2.0;
             var half = total / 2.0;
-            var second = total - half;
+            var gap = total - half;
 
             var rnd = new Random();
             var offset = rnd.NextDouble() * total;
             var seconds = 13.2;
 
-            StartLayer(TrailFar, half, second, offset, seconds);
-            StartLayer(TrailMid, half, second, offset, seconds);
+            StartLayer(TrailFar, half, gap, offset, seconds);
+            StartLayer(TrailMid, half, gap, offset, seconds);
 
             offset = rnd.NextDouble() * total;
-            StartLayer(TrailNear, half, second, offset, seconds);
+            StartLayer(TrailNear, half, gap, offset, seconds);
             StartLayer(TrailHead, 40.0, total, offset, seconds);
         }
 
